@@ -119,7 +119,7 @@ public static class CtpHelper
     }
 
 
-    public static DateTime ToActionDatetime(EExchange exchange, string actionDay, string tradingDay, string time, int milisec)
+    public static DateTime ToActionDatetime(EExchange exchange, string actionDay, string tradingDay, string time, int milisec = 0)
     {
         // The timestamp is the action day joined to the update time, e.g. "20240105" and
         // "21:30:15" give 2024-01-05 21:30:15, and 500 ms then gives 21:30:15.500. A malformed day

@@ -370,7 +370,7 @@ namespace Neo.Plugin.Ctp.Imp.Providers
             IsTradeable = true;
             // Only futures whose exchange lies between SHFE and INE in enum order are registered,
             // keyed by their provider-wide id.
-            foreach(var item in NeoAppCommon.Instance.Container.Resolve<ISymbolManager>().SymbolInfos.Values.Where(p => p.SymbolType == ESymbolType.Futures && p.Exchange >= EExchange.SHFE && p.Exchange <= EExchange.INE))
+            foreach(var item in NeoAppCommon.Instance.Container.Resolve<ISymbolManager>().SymbolInfos.Values.Where(p => p.SymbolType == ESymbolType.Future && p.Exchange >= EExchange.SHFE && p.Exchange <= EExchange.INE))
                 SymbolInfos_[item.Contract.ProviderWideId] = item;
         }
     }

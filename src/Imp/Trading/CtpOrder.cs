@@ -141,7 +141,7 @@ public class CtpOrder : Order
     /// open.
     /// </summary>
     public override bool CheckIsFinished() =>
-        OrderStatus == TThostFtdcOrderStatusType.AllTraded || OrderStatus == TThostFtdcOrderStatusType.Canceled;
+        OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_AllTraded || OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled;
 
     /// <summary>
     /// Order matters: Source and both statuses must be set before Status and IsFinished are

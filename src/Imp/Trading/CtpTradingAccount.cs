@@ -230,7 +230,7 @@ namespace Neo.Plugin.Ctp.Imp.Trading
                 var item = new CtpOrder(this, (Provider as CtpProvider).GetSymbol(e.GetNeoSymbolContract(Provider as CtpProvider)), e);
                 // A newly seen order goes to history only when it is Canceled; every other status
                 // puts it in pending.
-                if (e.OrderStatus == TThostFtdcOrderStatusType.THOST_FTDC_OST_Canceled)
+                if (e.OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled)
                 {
                     HistoryOrders_.Add(item);
                 }
