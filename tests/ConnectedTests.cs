@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CtpFront;
 using Neo.Api.Providers;
+using Neo.Common.App;
 using Neo.Common.Entities;
 using Neo.Common.MarketData;
 using Neo.Plugin.Ctp.Imp.Providers;
@@ -36,10 +37,16 @@ public sealed class ConnectedTests : IDisposable
         MdFrontAddr = front_.MdFrontAddr, TdFrontAddr = front_.TdFrontAddr, BrokerID = "9999", UserID = "123456", Password = password
     };
 
+    /// <summary>Polls the condition on the platform's main thread, where live reports change the account.</summary>
     static async Task Until(Func<bool> condition)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); !condition(); await Task.Delay(50))
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(50))
+        {
+            var holds = false;
+            NeoAppCommon.Instance.ExecuteInMainThread(() => holds = condition());
+            if (holds) return;
             Assert.True(DateTime.UtcNow < deadline, "timed out");
+        }
     }
 
     async Task<CtpTradingAccount> ConnectAndLoad(CtpProvider provider)
