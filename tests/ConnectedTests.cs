@@ -69,12 +69,13 @@ public sealed class ConnectedTests : IDisposable
         Assert.Equal(new[] { "T1", "T2" }, account.Trades_.Select(t => t.Id));
         Assert.Equal(new[] { "20240104-T0", "20240105-T1" }, account.Positions.Cast<CtpPosition>().Select(p => p.ID));
 
-        // A reconnect keeps the account and removes the details the front no longer has.
-        data_["PositionDetails"][0].Remove();
+        // A reconnect keeps the account, drops the lot closed since and takes the partly closed one's new volume.
+        data_["PositionDetails"][0]["Volume"] = 0;
+        data_["PositionDetails"][1]["Volume"] = 1;
         await provider.Disconnect();
         Assert.True(await provider.Connect());
         Assert.Same(account, provider.MainTradingAccount);
-        await Until(() => account.Positions.Count() == 1);
+        await Until(() => account.Positions.Count() == 1 && account.Positions.Single().Quantity == 1);
         Assert.Equal("20240105-T1", ((CtpPosition)account.Positions.Single()).ID);
         Assert.Equal(2, account.Trades_.Count);
     }
@@ -120,12 +121,18 @@ public sealed class ConnectedTests : IDisposable
         order["OrderSysID"] = "1004";
         order["OrderStatus"] = "TThostFtdcOrderStatusType_PartTradedQueueing";
         front_.Report(order);
+        // First seen already filled, and fill-or-kill.
         order["OrderSysID"] = "1005";
-        order["OrderStatus"] = "TThostFtdcOrderStatusType_Canceled";
+        order["OrderStatus"] = "TThostFtdcOrderStatusType_AllTraded";
+        order["TimeCondition"] = "TThostFtdcTimeConditionType_IOC";
+        order["VolumeCondition"] = "TThostFtdcVolumeConditionType_CV";
         front_.Report(order);
         await Until(() => account.AllOrders.Count() == 5);
         Assert.Equal("1004", account.PendingOrders.Single().Id);
-        Assert.Contains(account.HistoryOrders_, o => o.Id == "1005");
+        Assert.Equal(Neo.Api.ETIF.FOK, account.HistoryOrders_.Single(o => o.Id == "1005").Tif);
+
+        // T1 came with the query; its report again adds nothing.
+        front_.Report((JObject)data_["Trades"][0]);
 
         front_.Report(new JObject
         {
@@ -133,6 +140,7 @@ public sealed class ConnectedTests : IDisposable
             ["TradeDate"] = "20240105", ["TradingDay"] = "20240105", ["TradeTime"] = "09:50:00"
         });
         await Until(() => account.Trades_.Any(t => t.Id == "T3"));
+        Assert.Single(account.Trades_, t => t.Id == "T1");
         Assert.Equal("1001", account.Trades_.Single(t => t.Id == "T3").OpenOrder.Id);
     }
 

@@ -32,7 +32,7 @@ public class PluginTests
     [Fact]
     public void Time_condition_reads_back_as_sent()
     {
-        foreach (var tif in Enum.GetValues<ETIF>())
+        foreach (var tif in new[] { ETIF.IOC, ETIF.Day })
             Assert.Equal(tif, tif.ToCtp().ToNeo());
     }
 
@@ -40,6 +40,8 @@ public class PluginTests
     public void Action_datetime_joins_day_time_and_milliseconds_and_rejects_a_malformed_day()
     {
         Assert.Equal(new DateTime(2024, 1, 5, 21, 30, 15, 500), CtpHelper.ToActionDatetime(EExchange.SHFE, "20240105", "20240108", "21:30:15", 500));
+        // DCE gives the trading day as the action day at night: Monday's night session ran on Friday.
+        Assert.Equal(new DateTime(2024, 1, 5, 21, 30, 15), CtpHelper.ToActionDatetime(EExchange.DCE, "20240108", "20240108", "21:30:15"));
         Assert.Throws<FormatException>(() => CtpHelper.ToActionDatetime(EExchange.SHFE, "2024-01-05", "20240105", "21:30:15"));
     }
 
@@ -68,7 +70,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void Limit_order_info_becomes_an_input_order()
+    public void Order_info_becomes_an_input_order_in_the_exchange_case_price_type_and_time_condition()
     {
         var provider = new CtpProvider();
         var order = new LimitOrderInfo
@@ -81,7 +83,17 @@ public class PluginTests
         Assert.Equal(3, order.VolumeTotalOriginal);
         Assert.Equal(TThostFtdcDirectionType.Sell, order.Direction);
         Assert.Equal(TThostFtdcOffsetFlagType.TThostFtdcOffsetFlagType_Close, order.CombOffsetFlag);
-        Assert.Equal(TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_GTC, order.TimeCondition);
+        Assert.Equal(TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_IOC, order.TimeCondition);
+        Assert.Equal(TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_CV, order.VolumeCondition);
+        Assert.Equal(TThostFtdcOrderPriceTypeType.TThostFtdcOrderPriceTypeType_LimitPrice, order.OrderPriceType);
+
+        order = new OrderInfo
+        {
+            Contract = "SR409".ToNeoSymbolContract(provider), Quantity = 1, Tif = ETIF.Day, OrderType = EOrderType.Market
+        }.ToCtp();
+        Assert.Equal("SR409", order.InstrumentID);
+        Assert.Equal(TThostFtdcOrderPriceTypeType.TThostFtdcOrderPriceTypeType_AnyPrice, order.OrderPriceType);
+        Assert.Equal(TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_AV, order.VolumeCondition);
     }
 
     [Fact]

@@ -32,8 +32,8 @@ public static class CtpHelper
     };
 
     /// <summary>
-    /// This mapping and ToCtp below must stay inverse pairs, so that time conditions read back
-    /// match those sent.
+    /// IOC and Day read back as sent. FOK goes out as IOC with the complete-volume condition (see
+    /// ToCtp of an order), and CtpOrder reads it back from that condition.
     /// </summary>
     public static ETIF ToNeo(this TThostFtdcTimeConditionType tif) => tif switch
     {
@@ -46,7 +46,7 @@ public static class CtpHelper
     public static TThostFtdcTimeConditionType ToCtp(this ETIF tif) => tif switch
     {
         ETIF.IOC => TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_IOC,
-        ETIF.FOK => TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_GTC,
+        ETIF.FOK => TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_IOC,
         ETIF.Day => TThostFtdcTimeConditionType.TThostFtdcTimeConditionType_GFD,
         _ => throw new ArgumentException()
     };
@@ -78,6 +78,8 @@ public static class CtpHelper
             TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_PartTradedQueueing => EOrderStatus.Running,
             TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_NoTradeQueueing => EOrderStatus.Created,
             TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled => EOrderStatus.Cancelled,
+            TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_PartTradedNotQueueing => EOrderStatus.Cancelled,
+            TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_NoTradeNotQueueing => EOrderStatus.Cancelled,
             _ => throw new ArgumentException()
         };
     }
@@ -93,6 +95,12 @@ public static class CtpHelper
         return new SymbolContract(ESymbolType.Future, t.InstrumentID, null, 
             provider.GetExchangeByInstrument(t.InstrumentID), ECurrency.CNY, provider.Name, provider.Id);
     }
+
+    /// <summary>
+    /// CZCE and CFFEX list instruments in upper case, the other exchanges in lower case.
+    /// </summary>
+    public static string ToCtpInstrumentID(this SymbolContract contract) =>
+        contract.Exchange is EExchange.CZCE or EExchange.CFFEX ? contract.Code.ToUpper() : contract.Code.ToLower();
 
     public static SymbolContract ToNeoSymbolContract(this string instrumentID, ICtpProvider provider)
     {
@@ -126,6 +134,13 @@ public static class CtpHelper
         // or time throws FormatException.
         DateTime dt = DateTime.ParseExact(actionDay + "-" + time,
             "yyyyMMdd-HH:mm:ss", CultureInfo.InvariantCulture);
+        // DCE reports the trading day as the action day in the night session, so a night tick
+        // takes the weekday before the trading day.
+        if (exchange == EExchange.DCE && dt.Hour >= 20)
+        {
+            var day = tradingDay.ToCtpDate();
+            dt = day.AddDays(day.DayOfWeek == DayOfWeek.Monday ? -3 : -1) + dt.TimeOfDay;
+        }
 
         dt = dt.AddMilliseconds(milisec);
         return dt;
@@ -220,13 +235,13 @@ public static class CtpHelper
     {
         var t = new CThostFtdcInputOrderField()
         {
-            InstrumentID = info.Contract.Code.ToLower(),
+            InstrumentID = info.Contract.ToCtpInstrumentID(),
             CombOffsetFlag = info.OpenClose.ToCtp(),
             VolumeTotalOriginal = Convert.ToInt32(info.Quantity),
             Direction = info.Direction.ToCtp(),
             TimeCondition = info.Tif.ToCtp(),
             OrderPriceType = TThostFtdcOrderPriceTypeType.TThostFtdcOrderPriceTypeType_LimitPrice,
-            VolumeCondition = TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_AV,
+            VolumeCondition = info.Tif == ETIF.FOK ? TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_CV : TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_AV,
             MinVolume = 1,
             ContingentCondition = TThostFtdcContingentConditionType.TThostFtdcContingentConditionType_Immediately,
             ForceCloseReason = TThostFtdcForceCloseReasonType.TThostFtdcForceCloseReasonType_NotForceClose,
@@ -244,6 +259,7 @@ public static class CtpHelper
                 t.LimitPrice = lmtInfo.Price;
                 break;
             case EOrderType.Market:
+                t.OrderPriceType = TThostFtdcOrderPriceTypeType.TThostFtdcOrderPriceTypeType_AnyPrice;
                 break;
         }
         return t;

@@ -148,7 +148,7 @@ public class Front(JObject data)
             lock (session.Instruments) instruments = session.Instruments.ToArray();
             foreach (var instrument in instruments)
             {
-                var ticks = data["Ticks"].Where(t => string.Equals((string)t["InstrumentID"], instrument, StringComparison.OrdinalIgnoreCase)).ToList();
+                var ticks = data["Ticks"].Where(t => (string)t["InstrumentID"] == instrument).ToList();
                 if (ticks.Count == 0) continue;
                 var n = next.GetValueOrDefault(instrument);
                 next[instrument] = n + 1;
@@ -165,7 +165,7 @@ public class Front(JObject data)
         public bool Trading => trading;
         public bool Logined { get; set; }
         public bool Closed { get; set; }
-        public HashSet<string> Instruments { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public HashSet<string> Instruments { get; } = new();
 
         public void Push(string push, JToken data) => Send(new JObject { ["Push"] = push, ["Data"] = data });
 

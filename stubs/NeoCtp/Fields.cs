@@ -13,12 +13,14 @@ public enum TThostFtdcOrderStatusType
     TThostFtdcOrderStatusType_AllTraded,
     TThostFtdcOrderStatusType_PartTradedQueueing,
     TThostFtdcOrderStatusType_NoTradeQueueing,
-    TThostFtdcOrderStatusType_Canceled
+    TThostFtdcOrderStatusType_Canceled,
+    TThostFtdcOrderStatusType_PartTradedNotQueueing,
+    TThostFtdcOrderStatusType_NoTradeNotQueueing
 }
 public enum TThostFtdcOffsetFlagType { TThostFtdcOffsetFlagType_Open, TThostFtdcOffsetFlagType_Close }
 public enum TThostFtdcHedgeFlagType { TThostFtdcHedgeFlagType_Speculation }
-public enum TThostFtdcOrderPriceTypeType { TThostFtdcOrderPriceTypeType_LimitPrice }
-public enum TThostFtdcVolumeConditionType { TThostFtdcVolumeConditionType_AV }
+public enum TThostFtdcOrderPriceTypeType { TThostFtdcOrderPriceTypeType_LimitPrice, TThostFtdcOrderPriceTypeType_AnyPrice }
+public enum TThostFtdcVolumeConditionType { TThostFtdcVolumeConditionType_AV, TThostFtdcVolumeConditionType_CV }
 public enum TThostFtdcContingentConditionType { TThostFtdcContingentConditionType_Immediately }
 public enum TThostFtdcForceCloseReasonType { TThostFtdcForceCloseReasonType_NotForceClose }
 public enum TThostFtdcCombOffsetFlagType { }

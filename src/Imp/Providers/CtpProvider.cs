@@ -338,11 +338,11 @@ namespace Neo.Plugin.Ctp.Imp.Providers
         {
             if (sub)
             {
-                await Md.SubMarketDataAsync(new[] { symbol.Contract.Code });
+                await Md.SubMarketDataAsync(new[] { symbol.Contract.ToCtpInstrumentID() });
                 return true;
             }
 
-            await Md.UnSubMarketDataAsync(new[] { symbol.Contract.Code });
+            await Md.UnSubMarketDataAsync(new[] { symbol.Contract.ToCtpInstrumentID() });
             return true;
         }
 

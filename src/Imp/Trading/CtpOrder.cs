@@ -137,11 +137,12 @@ public class CtpOrder : Order
 
 
     /// <summary>
-    /// Only AllTraded and Canceled count as finished; every other broker status leaves the order
-    /// open.
+    /// AllTraded, Canceled and the two not-queueing statuses count as finished; every other broker
+    /// status leaves the order open.
     /// </summary>
     public override bool CheckIsFinished() =>
-        OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_AllTraded || OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled;
+        OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_AllTraded || OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled
+        || OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_PartTradedNotQueueing || OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_NoTradeNotQueueing;
 
     /// <summary>
     /// Order matters: Source and both statuses must be set before Status and IsFinished are
@@ -164,7 +165,7 @@ public class CtpOrder : Order
         // Filled is replaced, not added to, because each report carries the running total.
         Price = field.LimitPrice;
 
-        Tif = Source.TimeCondition.ToNeo();
+        Tif = Source.VolumeCondition == TThostFtdcVolumeConditionType.TThostFtdcVolumeConditionType_CV ? ETIF.FOK : Source.TimeCondition.ToNeo();
 
         Stop = Source.StopPrice;
     }

@@ -181,10 +181,11 @@ namespace Neo.Plugin.Ctp.Imp.Trading
             {
                 await Task.Delay(1000);
                 var ret = await Td.ReqQryInvestorPositionDetailAsync();
-                // Position details are matched by TradeID: local details absent from the reply are
-                // removed, and reply entries not held locally are added.
-                delPositions = Positions.OfType<CtpPosition>().Where(p => !ret.Rsp2.Any(n => p.TradeID == n.TradeID));
-                addPositions = ret.Rsp2.Where(p => !Positions.OfType<CtpPosition>().Any(n => n.TradeID == p.TradeID));
+                // Position details are matched by TradeID and volume: local details absent from the
+                // reply, or whose volume has changed, are removed, and reply entries not held
+                // locally are added.
+                delPositions = Positions.OfType<CtpPosition>().Where(p => !ret.Rsp2.Any(n => p.TradeID == n.TradeID && p.Quantity == n.Volume));
+                addPositions = ret.Rsp2.Where(p => !Positions.OfType<CtpPosition>().Any(n => n.TradeID == p.TradeID && n.Quantity == p.Volume));
 
                 Positions_.RemoveRange(delPositions);
                 foreach(var item in addPositions)
@@ -219,7 +220,7 @@ namespace Neo.Plugin.Ctp.Imp.Trading
             if (AllOrders.FirstOrDefault(p => p.Id == e.OrderSysID) is CtpOrder order)
             {
                 order.Update_(e);
-                if (order.CheckIsFinished())
+                if (PendingOrders_.Contains(order) && order.CheckIsFinished())
                 {
                     PendingOrders_.Remove(order);
                     HistoryOrders_.Add(order);
@@ -228,9 +229,8 @@ namespace Neo.Plugin.Ctp.Imp.Trading
             else if (e.OrderSysID.Any())
             {
                 var item = new CtpOrder(this, (Provider as CtpProvider).GetSymbol(e.GetNeoSymbolContract(Provider as CtpProvider)), e);
-                // A newly seen order goes to history only when it is Canceled; every other status
-                // puts it in pending.
-                if (e.OrderStatus == TThostFtdcOrderStatusType.TThostFtdcOrderStatusType_Canceled)
+                // A newly seen order goes to history or to pending according to IsFinished.
+                if (item.IsFinished)
                 {
                     HistoryOrders_.Add(item);
                 }
@@ -245,9 +245,9 @@ namespace Neo.Plugin.Ctp.Imp.Trading
 
         public async void OnRtnTradeEvent_(object sender, CThostFtdcTradeField e)
         {
-            // Every fill report is appended without a TradeID check, so a fill reported here is
-            // kept even if a later query returns it again.
-            Trades_.Add(new CtpTrade(this, (Provider as CtpProvider).GetSymbol(e.InstrumentID.ToNeoSymbolContract(Provider as CtpProvider)), e));
+            // A fill already held, e.g. loaded by the query, is not added again.
+            if (!Trades_.Any(p => p.Id == e.TradeID))
+                Trades_.Add(new CtpTrade(this, (Provider as CtpProvider).GetSymbol(e.InstrumentID.ToNeoSymbolContract(Provider as CtpProvider)), e));
 
             Logger.Info((e).ToJson(Formatting.Indented));
         }
