@@ -148,10 +148,10 @@ public static class CtpHelper
 
     public static Tick ToNeo(this CThostFtdcDepthMarketDataField t, ICtpProvider provider)
     {
-        var enTime = provider.GetExchangeByInstrument(t.InstrumentID);
+        var exchange = provider.GetExchangeByInstrument(t.InstrumentID);
 
 
-        var time = ToActionDatetime(enTime, t.ActionDay, t.TradingDay,
+        var time = ToActionDatetime(exchange, t.ActionDay, t.TradingDay,
             t.UpdateTime, t.UpdateMillisec);
 
         var symbol = t.GetNeoSymbolContract(provider);

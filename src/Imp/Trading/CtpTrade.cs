@@ -67,18 +67,18 @@ public class CtpTrade : Trade
     public int BrokerOrderSeq => Source.BrokerOrderSeq;
 
 
-    public CtpTrade(ITradingAccount acc, ISymbol s, CThostFtdcTradeField filed)
-        : base(acc, s, filed.TradeID)
+    public CtpTrade(ITradingAccount acc, ISymbol s, CThostFtdcTradeField field)
+        : base(acc, s, field.TradeID)
     {
-        Source = filed;
+        Source = field;
         Direction = Source.Direction.ToNeo();
-        Quantity = filed.Volume;
-        OpenPrice = filed.Price;
+        Quantity = field.Volume;
+        OpenPrice = field.Price;
         // TradingDay is passed alongside TradeDate so the helper can place fills whose calendar
         // date differs from the trading day.
         OpenTime = CtpHelper.ToActionDatetime(s.Exchange, Source.TradeDate, Source.TradingDay, Source.TradeTime);
         // Links the fill to the order whose id equals OrderSysID; stays null when that order is
         // not in AllOrders yet, and nothing here relinks it later.
-        OpenOrder = acc.AllOrders.FirstOrDefault(p => p.Id == filed.OrderSysID);
+        OpenOrder = acc.AllOrders.FirstOrDefault(p => p.Id == field.OrderSysID);
     }
 }
