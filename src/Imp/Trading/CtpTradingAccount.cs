@@ -140,7 +140,7 @@ namespace Neo.Plugin.Ctp.Imp.Trading
 
                         // An order moves from pending to history only if it was pending and is now
                         // finished, so one already in history is not added twice.
-                        if (PendingOrders.Any(p => p.Id == order.OrderSysID.ToString()) && order.CheckIsFinished())
+                        if (PendingOrders.Any(p => p.Id == order.OrderSysID) && order.CheckIsFinished())
                         {
                             HistoryOrders_.Add(order);
                             PendingOrders_.Remove(order);
@@ -249,7 +249,7 @@ namespace Neo.Plugin.Ctp.Imp.Trading
             if (!Trades_.Any(p => p.Id == e.TradeID))
                 Trades_.Add(new CtpTrade(this, (Provider as CtpProvider).GetSymbol(e.InstrumentID.ToNeoSymbolContract(Provider as CtpProvider)), e));
 
-            Logger.Info((e).ToJson(Formatting.Indented));
+            Logger.Info(e.ToJson(Formatting.Indented));
         }
 
         public void Update_(CThostFtdcTradingAccountField field)
